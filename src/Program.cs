@@ -9,8 +9,6 @@ namespace MediaZoneWeatherService
         /// </summary>
         static void Main()
         {
-            // The service runs under the name the installer registered, not the "Service1" set in
-            // InitializeComponent.
             ServiceBase[] ServicesToRun = new ServiceBase[]{new Service1()};
 
             ServiceBase.Run(ServicesToRun);

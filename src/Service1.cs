@@ -333,7 +333,7 @@ namespace MediaZoneWeatherService
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            this.ServiceName = "Service1";
+            this.ServiceName = "MediaZoneWeatherService";
         }
     }
 }
