@@ -12,8 +12,8 @@ using Xunit;
 
 namespace MediaZoneWeatherService.Tests
 {
-    // Mono's registry and event log kept in a temporary folder of this class's own; the weather
-    // feed is the stand-in, on loopback, reached through a proxy as the service is at its start.
+    // Mono's registry and event log are kept in a temporary folder of this class's own; the feed is
+    // the stand-in on loopback, reached through a proxy as in the README's start command.
     public class ServiceTests
     {
         const string Key = @"System\CurrentControlSet\Services\MediaZoneWeather";
