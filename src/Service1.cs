@@ -136,11 +136,13 @@ namespace MediaZoneWeatherService
                 // Read data from weather web service:
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://feeds.weatherfeed.example/weather.php?location=" + zipCode + "&verbose=true");
                 req.Method = "GET";
-                HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-                Stream receiveStream = resp.GetResponseStream();
-                StreamReader readStream = new StreamReader(receiveStream);
-                string result = readStream.ReadToEnd();
-                resp.Close();
+                string result;
+                using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+                {
+                    Stream receiveStream = resp.GetResponseStream();
+                    StreamReader readStream = new StreamReader(receiveStream);
+                    result = readStream.ReadToEnd();
+                }
 
                 XDocument xdoc = XDocument.Parse(result);
 
