@@ -242,7 +242,7 @@ namespace MediaZoneWeatherService
                         {
                             humidity = hourly.Element("humidity").Value;
                             // Humidity 50 gives 50 * 0.2264151 = 11.3.
-                            humidityMetric = ((float.Parse(humidity)) * 0.2264151f).ToString("0.0");
+                            humidityMetric = (float.Parse(humidity) * 0.2264151f).ToString("0.0");
                             windgustsMiles = hourly.Element("WindGustMiles").Value;
                             windgustsKMPH = hourly.Element("WindGustKmph").Value;
                             dewpointMetric = hourly.Element("DewPointC").Value;
@@ -286,7 +286,7 @@ namespace MediaZoneWeatherService
                     fileContents += day[i] + "Wind Gusts KMPH=" + windgustsKMPH + "\r\n";
                     // Parsed even when the default "0" is used, giving 0.0; a non-numeric gust
                     // value throws here.
-                    fileContents += day[i] + "Wind Gusts Knots=" + ((float.Parse(windgustsMiles)) * 0.868976f).ToString("0.0") + "\r\n";
+                    fileContents += day[i] + "Wind Gusts Knots=" + (float.Parse(windgustsMiles) * 0.868976f).ToString("0.0") + "\r\n";
                     fileContents += day[i] + "Precipitation MM=" + precipitationMM + "\r\n";
                     fileContents += day[i] + "Visibility=" + visibility + "\r\n";
                     fileContents += day[i] + "Cloud Cover=" + cloudCover + "\r\n";
